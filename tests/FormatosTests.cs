@@ -67,7 +67,7 @@ namespace tests
         [Fact]
         public void CreateFormatPDFDibujaTextoTablaEImagen()
         {
-            var texto = Texto(ServiceFormats.CreateFormatPDF(Guardar("PDF"), "factura.pdf", Datos(), "A4").content);
+            var texto = Texto(ServiceFormats.CreateFormatPDF(Guardar("PDF"), "factura.pdf", Datos(), "A4").GetStream().ToArray());
             Assert.Contains("Cliente Ana RUC[]", texto);
             Assert.Contains("Manzana", texto);
             Assert.Contains("Pera", texto);
