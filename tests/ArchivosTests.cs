@@ -72,6 +72,10 @@ namespace tests
                 Assert.Equal(subido.blobUrl, url);
                 Assert.Equal(datos, File.ReadAllBytes(new Uri(url).LocalPath));
                 Assert.Equal(datos, ServiceFiles.Download(subido.token).content);
+
+                Db.Run("CREATE TABLE IF NOT EXISTS W_ARCHIVO_BLOB AS SELECT * FROM W_ARCHIVO WHERE false");
+                Db.Run($"INSERT INTO W_ARCHIVO_BLOB (C_ARCHIVO, NOMBRE_ARCHIVO, URL_BLOB) VALUES ('{subido.token}', 'blob.txt', '{url}')");
+                Assert.Equal(datos, ServiceFiles.Download(subido.token, "SRVSQL_FILE", "W_ARCHIVO_BLOB").content);
             }
             finally
             {

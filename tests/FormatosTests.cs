@@ -25,17 +25,18 @@ namespace tests
         {
             return new Dictionary<string, object>
             {
-                { "cliente", new Dictionary<string, object> { { "nombre", "Ana" }, { "ruc", null } } },
+                { "cliente", new Dictionary<string, object> { { "nombre", "Ana" }, { "ruc", null }, { "direccion", "Jr. A & B <Lima>" } } },
                 { "detalle", new List<Dictionary<string, object>> {
                     new Dictionary<string, object> { { "producto", "Manzana" } },
-                    new Dictionary<string, object> { { "producto", "Pera" } } } }
+                    new Dictionary<string, object> { { "producto", "Pera & Uva <Sur>" } },
+                    new Dictionary<string, object> { { "producto", null } } } }
             };
         }
 
         static string Guardar(string codigo)
         {
             Db.Run($"DELETE FROM w_formatos WHERE C_FORMATO='F-{codigo}'");
-            Db.Run($"INSERT INTO w_formatos VALUES ('F-{codigo}','{codigo}','<p>Cliente {{{{cliente.nombre}}}} RUC[{{{{cliente.ruc}}}}]</p><img src=\"data:image/png;base64,{Png}\"/>{Tabla}')");
+            Db.Run($"INSERT INTO w_formatos VALUES ('F-{codigo}','{codigo}','<p>Cliente {{{{cliente.nombre}}}} RUC[{{{{cliente.ruc}}}}]</p><p>Dir {{{{cliente.direccion}}}}</p><img src=\"data:image/png;base64,{Png}\"/>{Tabla}')");
             return codigo;
         }
 
@@ -56,7 +57,8 @@ namespace tests
             var formato = ServiceFormats.GetHtmlFormat(Guardar("HTML"), "Factura", Datos());
             Assert.Contains("<title>Factura</title>", formato.html);
             Assert.Contains("Cliente Ana RUC[]", formato.html);
-            Assert.Contains("<td>Manzana</td></tr><tr id=\"fila-2\"><td>Pera</td>", formato.html);
+            Assert.Contains("<td>Manzana</td></tr><tr id=\"fila-2\"><td>Pera &amp; Uva &lt;Sur&gt;</td>", formato.html);
+            Assert.Contains("Dir Jr. A &amp; B &lt;Lima&gt;", formato.html);
             Assert.DoesNotContain("{{", formato.html);
 
             var error = Assert.Throws<Exception>(() => ServiceFormats.GetHtmlFormat("NO-EXISTE"));
@@ -70,7 +72,8 @@ namespace tests
             var texto = Texto(ServiceFormats.CreateFormatPDF(Guardar("PDF"), "factura.pdf", Datos(), "A4").GetStream().ToArray());
             Assert.Contains("Cliente Ana RUC[]", texto);
             Assert.Contains("Manzana", texto);
-            Assert.Contains("Pera", texto);
+            Assert.Contains("Pera & Uva <Sur>", texto);
+            Assert.Contains("Dir Jr. A & B <Lima>", texto);
             Assert.Contains(" Do", texto);
         }
 
@@ -117,7 +120,8 @@ namespace tests
             documento.Open();
             var fabrica = (DefaultTagProcessorFactory)Tags.GetHtmlTagProcessorFactory();
             fabrica.RemoveProcessor("table");
-            fabrica.AddProcessor("table", new CustomTableTagProcessor { RowByAdded = Datos() });
+            var datos = Datos();
+            fabrica.AddProcessor("table", new CustomTableTagProcessor { RowByAdded = datos });
             var contexto = new HtmlPipelineContext(new CssAppliersImpl(new XMLWorkerFontProvider(XMLWorkerFontProvider.DONTLOOKFORFONTS)));
             contexto.SetTagFactory(fabrica);
             var css = new StyleAttrCSSResolver(new CssFilesImpl());
@@ -129,6 +133,7 @@ namespace tests
             Assert.Contains("Producto", texto);
             Assert.InRange(texto.IndexOf("Manzana"), 0, texto.IndexOf("Pera"));
             Assert.DoesNotContain("{{producto}}", texto);
+            Assert.Equal("Manzana", ((List<Dictionary<string, object>>)datos["detalle"])[0]["producto"]);
         }
     }
 }

@@ -22,12 +22,12 @@ namespace tests
             File.WriteAllText(ruta, "desde ruta");
             var masivo = new MasiveFiles();
             masivo.AddFile(Encoding.UTF8.GetBytes("desde bytes"), "masivo-bytes.txt", "obs");
-            masivo.AddFile(ruta, "ignorado");
+            masivo.AddFile(ruta, "masivo-nombre.txt");
             Assert.True(masivo.SaveFiles());
             Assert.Equal(2, Contar("W_ARCHIVO_MASIVO"));
 
             Assert.True(masivo.ProcessFiles());
-            var fila = Db.Query("SELECT * FROM W_ARCHIVO WHERE NOMBRE_ARCHIVO='masivo-ruta.txt' ORDER BY C_ARCHIVO DESC").result.rows[0];
+            var fila = Db.Query("SELECT * FROM W_ARCHIVO WHERE NOMBRE_ARCHIVO='masivo-nombre.txt' ORDER BY C_ARCHIVO DESC").result.rows[0];
             Assert.Equal("desde ruta", Encoding.UTF8.GetString((byte[])fila["ARCHIVO"]));
             Assert.Equal("desde ruta", Encoding.UTF8.GetString(ServiceFiles.Download((string)fila["C_ARCHIVO"]).content));
 

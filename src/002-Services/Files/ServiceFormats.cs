@@ -77,7 +77,7 @@ namespace domain.files
                                                     var newTD = td.Clone();
                                                     var innerHtml = td.InnerHtml;
                                                     foreach ( var colum in fila ) {
-                                                        innerHtml = innerHtml.Replace("{{"+colum.Key+"}}", colum.Value != null ? colum.Value.ToString() : "");
+                                                        innerHtml = innerHtml.Replace("{{"+colum.Key+"}}", colum.Value != null ? HtmlAgilityPack.HtmlDocument.HtmlEncode(colum.Value.ToString()) : "");
                                                     }
                                                     newTD.InnerHtml = innerHtml;
                                                     doc_file.DocumentNode.SelectSingleNode(String.Format("//table[@id='{1}']/tbody/tr[@id='{0}']",rowId,item.Key)).AppendChild(newTD);
@@ -96,7 +96,7 @@ namespace domain.files
                         if ( Utils.IsDictionary(item.Value) ) {
                             foreach ( KeyValuePair<String,Object> dic in (item.Value as Dictionary<string,Object>) ) {
                                 if ( dic.Value != null ) {
-                                    result.html = result.html.Replace( "{{"+item.Key+"."+dic.Key+"}}" , dic.Value.ToString() );
+                                    result.html = result.html.Replace( "{{"+item.Key+"."+dic.Key+"}}" , HtmlAgilityPack.HtmlDocument.HtmlEncode(dic.Value.ToString()) );
                                 }
                                 else {
                                     result.html = result.html.Replace( "{{"+item.Key+"."+dic.Key+"}}" , "" );

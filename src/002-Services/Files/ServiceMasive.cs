@@ -128,7 +128,7 @@ namespace domain.files
         public static void ProcessTemplate(string CodigoEmpresa, string CodigoProceso)
         {
             DataSQL dataSql = new DataSQL(new DataConfig.Server(""));
-            dataSql.UpdateData(new DBRequest
+            var estado = dataSql.UpdateData(new DBRequest
             {
                 type = 2,
                 table = "MASIVO_PROCESO",
@@ -140,6 +140,10 @@ namespace domain.files
                     new DBRequest.ItemDBRequest { name = "FEC_INI_PROCESO",     value= DateTime.Now},
                 }
             });
+            if (estado.Errors.Count > 0)
+            {
+                throw new Exception(estado.Errors[0]);
+            }
 
             var objProcedure = new DBRequest
             {
@@ -153,7 +157,11 @@ namespace domain.files
                 }
             };
 
-            dataSql.RunQuery(objProcedure, dataSql.ConfigServer._transactRules, dataSql.ConfigServer._transactField, 1);
+            var proceso = dataSql.RunQuery(objProcedure, dataSql.ConfigServer._transactRules, dataSql.ConfigServer._transactField, 1);
+            if (proceso.Errors.Count > 0)
+            {
+                throw new Exception(proceso.Errors[0]);
+            }
 
         }
     }

@@ -58,7 +58,11 @@ namespace data.sql.v1.Core
         {
             if (truncateFirst)
             {
-                RunCommand("TRUNCATE TABLE " + table);
+                var truncate = RunCommand("TRUNCATE TABLE " + table);
+                if (truncate.Errors.Count > 0)
+                {
+                    return truncate.Errors[0];
+                }
             }
             foreach (DataRow row in rows.Rows)
             {

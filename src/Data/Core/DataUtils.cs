@@ -21,7 +21,7 @@ namespace data.sql.v1.Core
             {
                 result.content = (byte[])row["ARCHIVO"];
             }
-            else if (((string)row["PATH_LOCAL"]).Length > 0)
+            else if (!string.IsNullOrEmpty((string)row["PATH_LOCAL"]))
             {
                 result.content = File.ReadAllBytes((string)row["PATH_LOCAL"]);
             }

@@ -55,7 +55,7 @@ namespace domain.files
                         PdfPRow newOriginalRow = new PdfPRow(originalTableClone.Rows[1]);
                         originalTableClone.Rows.RemoveAt(1);
 
-                        valores.Reverse();
+                        valores = Enumerable.Reverse(valores).ToList();
 
                         foreach (var m in valores)
                         {
@@ -73,7 +73,7 @@ namespace domain.files
                                     {
                                         Phrase frace = new Phrase(0, cell.Column.CompositeElements[0].Chunks[0]);
                                         ((List<IElement>)frace).Clear();
-                                        frace.Add(m[valor].ToString());
+                                        frace.Add(m[valor] != null ? m[valor].ToString() : "");
                                         newCell.Phrase = frace;
                                     }
                                     else

@@ -43,7 +43,7 @@ namespace domain.files
             }
             var FileData = File.ReadAllBytes(FilePath);
 
-            AddFile(FileData, Path.GetFileName(FilePath), "");
+            AddFile(FileData, FileName, "");
         }
 
         public bool SaveFiles()
