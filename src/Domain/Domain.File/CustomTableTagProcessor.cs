@@ -41,10 +41,10 @@ namespace domain.files
                 }
                 else
                 {
-                    PdfPTable x = (PdfPTable)element;
+                    PdfPTable table = (PdfPTable)element;
 
                     var attributes = tag.Attributes;
-                    PdfPTable originalTableClone = new PdfPTable(x);
+                    PdfPTable originalTableClone = new PdfPTable(table);
 
 
                     if (attributes.ContainsKey("id") &&
@@ -57,7 +57,7 @@ namespace domain.files
 
                         valores = Enumerable.Reverse(valores).ToList();
 
-                        foreach (var m in valores)
+                        foreach (var fila in valores)
                         {
                             List<PdfPCell> cells = new List<PdfPCell>();
                             foreach (PdfPCell cell in newOriginalRow.GetCells().ToList())
@@ -69,12 +69,12 @@ namespace domain.files
                                 {
                                     string valor = template.Replace("{{", "").Replace("}}", "");
 
-                                    if (m.ContainsKey(valor))
+                                    if (fila.ContainsKey(valor))
                                     {
-                                        Phrase frace = new Phrase(0, cell.Column.CompositeElements[0].Chunks[0]);
-                                        ((List<IElement>)frace).Clear();
-                                        frace.Add(m[valor] != null ? m[valor].ToString() : "");
-                                        newCell.Phrase = frace;
+                                        Phrase frase = new Phrase(0, cell.Column.CompositeElements[0].Chunks[0]);
+                                        frase.Clear();
+                                        frase.Add(fila[valor] != null ? fila[valor].ToString() : "");
+                                        newCell.Phrase = frase;
                                     }
                                     else
                                     {

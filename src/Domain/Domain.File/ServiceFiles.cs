@@ -122,8 +122,8 @@ namespace domain.files
                 }
                 else if (UseBLOB)
                 {
-                    CloudStorageAccount BlobAcount = CloudStorageAccount.Parse(BlobServer);
-                    CloudBlobClient BlobClient = BlobAcount.CreateCloudBlobClient();
+                    CloudStorageAccount BlobAccount = CloudStorageAccount.Parse(BlobServer);
+                    CloudBlobClient BlobClient = BlobAccount.CreateCloudBlobClient();
 
                     //Busco/Creo el bloc            
                     CloudBlobContainer BlobContainer = BlobClient.GetContainerReference(string.Format("{0}-{1}", NameContainer, DateTime.Now.ToString("MMyyyy")).ToLower());
@@ -137,7 +137,7 @@ namespace domain.files
 
                     //Subo el archivo a BLOB
                     CloudBlob blob = BlobContainer.GetBlobReference(newFileName);
-                    blob.UploadByteArray(FileData.ToArray(),
+                    blob.UploadByteArray(FileData,
                         options:
                             new BlobRequestOptions
                             {
@@ -146,8 +146,8 @@ namespace domain.files
                     );
 
                     //Agrego el URL del BLOB
-                    FileReLoad.add_item("URL_BLOB", blob.Uri.AbsoluteUri.ToString());
-                    response.blobUrl = blob.Uri.AbsoluteUri.ToString();
+                    FileReLoad.add_item("URL_BLOB", blob.Uri.AbsoluteUri);
+                    response.blobUrl = blob.Uri.AbsoluteUri;
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace domain.files
 
                 if (reqDone.Errors.Count > 0)
                 {
-                    throw new Exception(reqDone.Errors[0].ToString());
+                    throw new Exception(reqDone.Errors[0]);
                 }
 
                 response.token = FileReLoad.search_item_value("p1", FileReLoad.items).ToString();
@@ -211,10 +211,10 @@ namespace domain.files
 
             try
             {
-                DataSQL dbSript = new DataSQL(new DataConfig.Server("") { name_connectionStrings = DestinoDB });
+                DataSQL dbSQL = new DataSQL(new DataConfig.Server("") { name_connectionStrings = DestinoDB });
                 string safeToken = (token ?? "").Replace("'", "''");
-                DBResponse doc = dbSript.RunQuery($"SELECT * FROM W_ARCHIVO_DOWNLOAD WHERE C_DOWNLOAD='{safeToken}'");
-                List<DBFileResult> reles = new List<DBFileResult>();
+                DBResponse doc = dbSQL.RunQuery($"SELECT * FROM W_ARCHIVO_DOWNLOAD WHERE C_DOWNLOAD='{safeToken}'");
+                List<DBFileResult> archivos = new List<DBFileResult>();
                 if (doc.result.rows.Count > 0)
                 {
                     foreach (Dictionary<string, object> row in doc.result.rows)
@@ -222,7 +222,7 @@ namespace domain.files
                         try
                         {
                             var FileResponse = DataUtils.DownloadFile(row["C_ARCHIVO"].ToString(), DestinoDB, DestinoTable);
-                            reles.Add(FileResponse);
+                            archivos.Add(FileResponse);
                         }
                         catch (Exception) { }
                     }
@@ -231,13 +231,13 @@ namespace domain.files
                     {
                         using (ZipArchive zipArchive = new ZipArchive(compressedFileStream, ZipArchiveMode.Create, true))
                         {
-                            foreach (DBFileResult t1 in reles)
+                            foreach (DBFileResult archivo in archivos)
                             {
-                                var imgfile = zipArchive.CreateEntry(t1.nameFile, System.IO.Compression.CompressionLevel.Optimal);
+                                var zipEntry = zipArchive.CreateEntry(archivo.nameFile, System.IO.Compression.CompressionLevel.Optimal);
 
-                                using (Stream entryStream = imgfile.Open())
+                                using (Stream entryStream = zipEntry.Open())
                                 {
-                                    t1.GetStream().CopyTo(entryStream);
+                                    archivo.GetStream().CopyTo(entryStream);
                                 }
                             }
                         }

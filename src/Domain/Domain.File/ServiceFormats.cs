@@ -56,28 +56,28 @@ namespace domain.files
                             doc_file.OptionWriteEmptyNodes = true;
                             doc_file.LoadHtml( result.html );
 
-                            var table_row = doc_file.DocumentNode.SelectSingleNode(string.Format("//table[@id='{0}']",item.Key));
-                            if ( table_row != null) {
-                                if ( table_row.Descendants("tbody").Any() ) {
-                                    var table_row_tbody = table_row.Descendants("tbody").First();
-                                    if ( table_row_tbody != null ) {
-                                        var table_row_tbody_tr_td = table_row_tbody.SelectNodes("tr")[0].SelectNodes("td");
-                                        var length = 0;
-                                        if ( table_row_tbody_tr_td != null) {
+                            var tabla = doc_file.DocumentNode.SelectSingleNode(string.Format("//table[@id='{0}']",item.Key));
+                            if ( tabla != null) {
+                                if ( tabla.Descendants("tbody").Any() ) {
+                                    var tabla_tbody = tabla.Descendants("tbody").First();
+                                    if ( tabla_tbody != null ) {
+                                        var tabla_tbody_tr_td = tabla_tbody.SelectNodes("tr")[0].SelectNodes("td");
+                                        var numeroFila = 0;
+                                        if ( tabla_tbody_tr_td != null) {
                                             // limpio todo el contenido de la tabla
                                             doc_file.DocumentNode.SelectSingleNode(String.Format("//table[@id='{0}']/tbody/tr",item.Key)).RemoveAll();
                                             foreach ( var fila in item.Value as  List<Dictionary<string,object>> ) {
-                                                length++;
-                                                var rowId = string.Format("fila-{0}",length);
+                                                numeroFila++;
+                                                var rowId = string.Format("fila-{0}",numeroFila);
                                                 var newFila = doc_file.CreateElement("tr");
                                                 newFila.Attributes.Add("id",rowId);
                                                 doc_file.DocumentNode.SelectSingleNode(String.Format("//table[@id='{0}']/tbody",item.Key)).AppendChild(newFila);
-                                                // Append teml td
-                                                foreach ( var td in table_row_tbody_tr_td ) {
+                                                // Append template td
+                                                foreach ( var td in tabla_tbody_tr_td ) {
                                                     var newTD = td.Clone();
                                                     var innerHtml = td.InnerHtml;
-                                                    foreach ( var colum in fila ) {
-                                                        innerHtml = innerHtml.Replace("{{"+colum.Key+"}}", colum.Value != null ? HtmlAgilityPack.HtmlDocument.HtmlEncode(colum.Value.ToString()) : "");
+                                                    foreach ( var columna in fila ) {
+                                                        innerHtml = innerHtml.Replace("{{"+columna.Key+"}}", columna.Value != null ? HtmlAgilityPack.HtmlDocument.HtmlEncode(columna.Value.ToString()) : "");
                                                     }
                                                     newTD.InnerHtml = innerHtml;
                                                     doc_file.DocumentNode.SelectSingleNode(String.Format("//table[@id='{1}']/tbody/tr[@id='{0}']",rowId,item.Key)).AppendChild(newTD);
