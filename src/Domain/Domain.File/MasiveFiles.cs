@@ -86,7 +86,7 @@ namespace domain.files
 
         public void CleanFiles()
         {
-            _SQL.RunCommand($"TRUNCATE TABLE W_ARCHIVO_MASIVO");
+            _SQL.RunCommand("TRUNCATE TABLE W_ARCHIVO_MASIVO");
         }
     }
 }

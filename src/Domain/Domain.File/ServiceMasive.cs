@@ -65,7 +65,7 @@ namespace domain.files
 
                 foreach (Dictionary<string, object> row in dataDetail.result.rows)
                 {
-                    if (((string)row["IND_ESTADO"]) == "*")
+                    if ((string)row["IND_ESTADO"] == "*")
                     {
                         dtHeader.Columns.Add(new DataColumn((string)row["NOMBRE_COLUMNA"]));
                         var NombreScript = (string)row["NOM_SCRIPT"];
@@ -77,7 +77,7 @@ namespace domain.files
                                 items = new List<DBRequest.ItemDBRequest> {
                                 new DBRequest.ItemDBRequest {
                                          name="script",
-                                        value= ((string)row["NOM_SCRIPT"])
+                                        value= NombreScript
                                 }
                             }
                             };
@@ -86,7 +86,7 @@ namespace domain.files
 
                             if (ParamsProcedure.Length > 0)
                             {
-                                var parametros = JsonConvert.DeserializeObject<Dictionary<string, Object>>(((string)row["PARAMETROS"]));
+                                var parametros = JsonConvert.DeserializeObject<Dictionary<string, Object>>(ParamsProcedure);
                                 foreach (var itemParam in parametros)
                                 {
                                     if (itemParam.Value.ToString().Equals("Empresa"))
